@@ -565,10 +565,10 @@ namespace MeshPainter
             BrushSettings settings, bool erase = false)
         {
             var colors = mesh.VertexColors;
-            // A mesh with no colours, or a mismatched colour count, is first filled with the brush
-            // colour, so the first stroke tints the whole mesh.
+            // A mesh with no colours, or a mismatched colour count, is first filled with opaque
+            // white, the colour of unpainted vertices, so only the dab itself is coloured.
             if (colors.Count != mesh.Vertices.Count)
-                mesh.VertexColors.CreateMonotoneMesh(ToDrawingColor(settings.Color));
+                mesh.VertexColors.CreateMonotoneMesh(System.Drawing.Color.White);
 
             double R = settings.Radius;
             // Zero or negative radius leaves the mesh unchanged and avoids dividing by zero below.
