@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Eto.Forms;
 using Command = Rhino.Commands.Command;
-using Rhino.Display;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.PlugIns;
