@@ -88,7 +88,7 @@ namespace Rhino
                         What(doc);
                         break;
                     case "set":
-                        SetRow(words[1], line.Trim().Substring(line.Trim().LastIndexOf(' ') + 1));
+                        SetRow(words[1], words[words.Length - 1]);
                         PrintRows();
                         break;
                     case "click":
@@ -97,7 +97,7 @@ namespace Rhino
                     case "mousedown":
                     case "mousemove":
                     case "mouseup":
-                        Mouse(words, doc);
+                        Mouse(words[0].ToLowerInvariant(), words, doc);
                         break;
                     case "key":
                         Key(rest.ToLowerInvariant());
@@ -129,7 +129,7 @@ namespace Rhino
             }
         }
 
-        private static void Mouse(string[] words, RhinoDoc doc)
+        private static void Mouse(string kind, string[] words, RhinoDoc doc)
         {
             var e = new MouseCallbackEventArgs
             {
@@ -138,9 +138,9 @@ namespace Rhino
                 MouseButton = MouseButton.Left
             };
             // A click in the viewport takes the focus off the panel.
-            if (words[0].ToLowerInvariant() == "mousedown") HandlerStandIn.Focused = null;
+            if (kind == "mousedown") HandlerStandIn.Focused = null;
             HoldModifier(0x12, words.Length > 3 && words[3].ToLowerInvariant() == "alt");
-            MouseCallback.Send(words[0].ToLowerInvariant(), e);
+            MouseCallback.Send(kind, e);
             HoldModifier(0x12, false);
         }
 
@@ -158,16 +158,18 @@ namespace Rhino
             if (vk == 27) RhinoApp.PressEscape();
         }
 
-        // Sets the pressed state that Mono's Windows Forms reads for Control.ModifierKeys.
-        private static void HoldModifier(int vk, bool down)
+        // The pressed state that Mono's Windows Forms reads for Control.ModifierKeys, found once.
+        private static readonly Lazy<byte[]> KeyStateTable = new Lazy<byte[]>(() =>
         {
             var flags = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-            var modifiers = System.Windows.Forms.Control.ModifierKeys;
+            // Reading ModifierKeys starts Windows Forms' X11 driver, which holds the table.
+            _ = System.Windows.Forms.Control.ModifierKeys;
             var driver = typeof(System.Windows.Forms.Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetField("driver", flags).GetValue(null);
             var keyboard = driver.GetType().GetField("Keyboard", flags).GetValue(driver);
-            var table = (byte[])keyboard.GetType().GetField("key_state_table", flags).GetValue(keyboard);
-            table[vk] = (byte)(down ? 0x80 : 0);
-        }
+            return (byte[])keyboard.GetType().GetField("key_state_table", flags).GetValue(keyboard);
+        });
+
+        private static void HoldModifier(int vk, bool down) => KeyStateTable.Value[vk] = (byte)(down ? 0x80 : 0);
 
         private static IEnumerable<Control> PanelRow(DynamicRow row) => row.OfType<DynamicControl>().Select(c => c.Control).Where(c => c != null);
 
