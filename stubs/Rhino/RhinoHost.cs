@@ -21,8 +21,12 @@ namespace Rhino
         private static List<Command> _commands;
 
         private static SendKeyProc _sendKeyThroughHook;
+        private static SetForegroundWindowProc _setForegroundWindow;
+        // The application in front, which gets the keys that the hook passes on.
+        private static string _front = "Rhino";
 
         private delegate int SendKeyProc(uint vk);
+        private delegate int SetForegroundWindowProc(IntPtr window);
 
         [DllImport("libdl.so.2")]
         private static extern IntPtr dlopen(string fileName, int flags);
@@ -50,6 +54,8 @@ namespace Rhino
             // The keyboard hook stand-in that the plug-in's own DllImport loads, beside the plug-in.
             var hookLibrary = dlopen(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)), "libuser32.so"), 2);
             _sendKeyThroughHook = Marshal.GetDelegateForFunctionPointer<SendKeyProc>(dlsym(hookLibrary, "SendKeyThroughHook"));
+            _setForegroundWindow = Marshal.GetDelegateForFunctionPointer<SetForegroundWindowProc>(dlsym(hookLibrary, "SetForegroundWindow"));
+            Front("rhino");
             var types = Assembly.LoadFrom(path).GetTypes().Where(t => !t.IsAbstract).ToList();
             _plugIn = (PlugIn)Activator.CreateInstance(types.First(t => typeof(PlugIn).IsAssignableFrom(t)));
             _commands = types.Where(t => typeof(Command).IsAssignableFrom(t)).Select(t => (Command)Activator.CreateInstance(t)).ToList();
@@ -101,6 +107,9 @@ namespace Rhino
                         break;
                     case "key":
                         Key(rest.ToLowerInvariant());
+                        break;
+                    case "front":
+                        Front(rest.ToLowerInvariant());
                         break;
                     default:
                         var command = _commands.FirstOrDefault(c => string.Equals(c.EnglishName, words[0], StringComparison.OrdinalIgnoreCase));
@@ -154,8 +163,15 @@ namespace Rhino
             bool swallowed = _sendKeyThroughHook(vk) != 0;
             HoldModifier(0x11, false);
             if (swallowed) { PrintRows(); return; }
-            RhinoApp.WriteLine($"Rhino gets key {(ctrl ? "ctrl+" : "")}{key}");
-            if (vk == 27) RhinoApp.PressEscape();
+            RhinoApp.WriteLine($"{_front} gets key {(ctrl ? "ctrl+" : "")}{key}");
+            if (vk == 27 && _front == "Rhino") RhinoApp.PressEscape();
+        }
+
+        // Puts Rhino's window (1) or another application's (2) in front.
+        private static void Front(string application)
+        {
+            _setForegroundWindow(new IntPtr(application == "rhino" ? 1 : 2));
+            _front = application == "rhino" ? "Rhino" : "Another application";
         }
 
         // The pressed state that Mono's Windows Forms reads for Control.ModifierKeys, found once.
