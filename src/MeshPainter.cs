@@ -462,6 +462,7 @@ namespace MeshPainter
             /// </summary>
             private readonly HookProc _proc;
             private IntPtr _hook;
+            private readonly uint _processId;
             private readonly HashSet<int> _swallowedKeys = new HashSet<int>();
 
             [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
@@ -476,6 +477,12 @@ namespace MeshPainter
             [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
             private static extern IntPtr GetModuleHandle(string lpModuleName);
 
+            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            private static extern IntPtr GetForegroundWindow();
+
+            [System.Runtime.InteropServices.DllImport("user32.dll")]
+            private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+
             public KeyboardInterceptor(Func<int, bool> handler)
             {
                 _handler = handler;
@@ -483,9 +490,10 @@ namespace MeshPainter
                 using (var process = System.Diagnostics.Process.GetCurrentProcess())
                 using (var module = process.MainModule)
                 {
+                    _processId = (uint)process.Id;
                     var hMod = GetModuleHandle(module?.ModuleName);
                     // Thread id 0 makes this a global low-level hook; the callback sees keys from
-                    // every application, not only Rhino.
+                    // every application, not only Rhino, and handles only those typed into Rhino.
                     _hook = SetWindowsHookEx(WhKeyboardLl, _proc, hMod, 0);
                 }
             }
@@ -508,7 +516,9 @@ namespace MeshPainter
                     int vk = (int)System.Runtime.InteropServices.Marshal.PtrToStructure<KbdLlHookStruct>(lParam).vkCode;
                     if (msg == WmKeyDown || msg == WmSysKeyDown)
                     {
-                        if (_handler(vk))
+                        // Keys typed while another application is in front reach it untouched.
+                        GetWindowThreadProcessId(GetForegroundWindow(), out uint foregroundProcessId);
+                        if (foregroundProcessId == _processId && _handler(vk))
                         {
                             // The swallowed key is remembered so its key-up is also swallowed and
                             // Rhino never sees an unmatched release.

@@ -156,7 +156,7 @@ namespace MeshPainter.Tests
         }
 
         [Fact]
-        public void Hotkeys_KeepRangesAndPassOnOtherKeysAndKeysForFocusedField()
+        public void Hotkeys_KeepRangesAndPassOnOtherKeysAndKeysForFocusedFieldOrOtherApplication()
         {
             StartPainting();
             Type("Set Feather 0.98", "Set Radius 0.4");
@@ -168,6 +168,8 @@ namespace MeshPainter.Tests
             Type("Set Feather 0.02", "MouseDown 30 30", "Key ctrl+[");
             Assert.Equal(0.0, Brush.Feather);
             Assert.Contains("Rhino gets key x", Type("Key x"));
+            Assert.Contains("Another application gets key ]", Type("Front other", "Key ]"));
+            Assert.Equal(0.1, Brush.Radius);
         }
 
         [Fact]
