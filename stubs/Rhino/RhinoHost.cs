@@ -22,8 +22,8 @@ namespace Rhino
 
         private static SendKeyProc _sendKeyThroughHook;
         private static SetForegroundWindowProc _setForegroundWindow;
-        // The application in front, which gets the keys that the hook passes on.
-        private static string _front = "Rhino";
+        // Whether Rhino, not another application, is in front and gets the keys the hook passes on.
+        private static bool _rhinoInFront = true;
 
         private delegate int SendKeyProc(uint vk);
         private delegate int SetForegroundWindowProc(IntPtr window);
@@ -163,15 +163,15 @@ namespace Rhino
             bool swallowed = _sendKeyThroughHook(vk) != 0;
             HoldModifier(0x11, false);
             if (swallowed) { PrintRows(); return; }
-            RhinoApp.WriteLine($"{_front} gets key {(ctrl ? "ctrl+" : "")}{key}");
-            if (vk == 27 && _front == "Rhino") RhinoApp.PressEscape();
+            RhinoApp.WriteLine($"{(_rhinoInFront ? "Rhino" : "Another application")} gets key {(ctrl ? "ctrl+" : "")}{key}");
+            if (vk == 27 && _rhinoInFront) RhinoApp.PressEscape();
         }
 
         // Puts Rhino's window (1) or another application's (2) in front.
         private static void Front(string application)
         {
-            _setForegroundWindow(new IntPtr(application == "rhino" ? 1 : 2));
-            _front = application == "rhino" ? "Rhino" : "Another application";
+            _rhinoInFront = application == "rhino";
+            _setForegroundWindow(new IntPtr(_rhinoInFront ? 1 : 2));
         }
 
         // The pressed state that Mono's Windows Forms reads for Control.ModifierKeys, found once.
