@@ -278,14 +278,14 @@ namespace MeshPainter
 
             switch (vk)
             {
-                case 219: // '['
-                case 221: // ']'
+                case (int)System.Windows.Forms.Keys.OemOpenBrackets:
+                case (int)System.Windows.Forms.Keys.OemCloseBrackets:
                 {
                     // Only no modifier (radius) or Ctrl alone (feather) is handled; any other
                     // combination such as Shift+[ is passed through.
-                    var shift = System.Windows.Forms.Control.ModifierKeys;
-                    bool isFeatherShortcut = shift == System.Windows.Forms.Keys.Control;
-                    if (shift != System.Windows.Forms.Keys.None && !isFeatherShortcut)
+                    var modifiers = System.Windows.Forms.Control.ModifierKeys;
+                    bool isFeatherShortcut = modifiers == System.Windows.Forms.Keys.Control;
+                    if (modifiers != System.Windows.Forms.Keys.None && !isFeatherShortcut)
                         return false;
 
                     var s = BrushSettings;
@@ -294,7 +294,7 @@ namespace MeshPainter
                         double step = 0.05;
                         // Feather moves in 0.05 steps clamped to 0..1, the same range and step as
                         // the panel stepper.
-                        s.Feather = vk == 221 ? Math.Min(1.0, s.Feather + step) : Math.Max(0.0, s.Feather - step);
+                        s.Feather = vk == (int)System.Windows.Forms.Keys.OemCloseBrackets ? Math.Min(1.0, s.Feather + step) : Math.Max(0.0, s.Feather - step);
                     }
                     else
                     {
@@ -302,7 +302,7 @@ namespace MeshPainter
                         // Radius grows by 0.5 with no upper limit here, though the panel stepper
                         // caps it at 500; it never shrinks below 0.1. For example 0.4 becomes 0.1
                         // on '['.
-                        s.Radius = vk == 221 ? s.Radius + step : Math.Max(0.1, s.Radius - step);
+                        s.Radius = vk == (int)System.Windows.Forms.Keys.OemCloseBrackets ? s.Radius + step : Math.Max(0.1, s.Radius - step);
                     }
                     BrushSettings = s;
                     _activeConduit.Radius = s.Radius;
