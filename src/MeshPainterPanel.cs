@@ -157,7 +157,7 @@ namespace MeshPainter
 
         private static Rhino.Display.Color4f ToRhino(Eto.Drawing.Color c)
         {
-            return new Rhino.Display.Color4f((float)c.R, (float)c.G, (float)c.B, (float)c.A);
+            return new Rhino.Display.Color4f(c.R, c.G, c.B, c.A);
         }
     }
 }
