@@ -28,14 +28,14 @@ namespace MeshPainter
             // gives an inner radius of 3.5, and feather 1 collapses it to a point.
             var inner = new Rhino.Geometry.Circle(plane, HitPoint.Value, Radius * (1.0 - Feather));
 
-            var outerColor = System.Drawing.Color.FromArgb(
+            var ringColor = System.Drawing.Color.FromArgb(
                 (int)(Color.A * 255),
                 (int)(Color.R * 255),
                 (int)(Color.G * 255),
                 (int)(Color.B * 255));
 
-            e.Display.DrawCircle(outer, outerColor, 2);
-            e.Display.DrawCircle(inner, outerColor, 1);
+            e.Display.DrawCircle(outer, ringColor, 2);
+            e.Display.DrawCircle(inner, ringColor, 1);
         }
     }
 
